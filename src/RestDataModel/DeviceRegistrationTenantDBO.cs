@@ -1,0 +1,20 @@
+using System.Data.SqlTypes;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using Torritix.Client.Framework.Common;
+using Newtonsoft.Json;
+using SQLite;
+
+namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration.RestDataModel
+{
+    /// <summary>
+    /// SQLite row keyed by plugin identifier that holds the raw tenant response body.
+    /// </summary>
+    public class DeviceRegistrationTenantDBO
+    {
+        [PrimaryKey]
+        public string PluginIdentifier { get; set; }
+
+        public string TenantInfoContent { get; set; }
+    }
+}
