@@ -11,7 +11,6 @@ using Torritix.Remediation.Agent.Common.DataModels;
 using Torritix.Remediation.Agent.Common.Interfaces;
 using Torritix.Remediation.Agent.Common.Utilities;
 using Torritix.Remediation.Agent.Common.Exceptions;
-using Torritix.Client.Framework.Common.Exceptions;
 using Torritix.Client.Framework.Helper;
 using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
 using System.Security.Cryptography.X509Certificates;

@@ -6,7 +6,6 @@ using Torritix.Remediation.Agent.Common.DataModels;
 using Torritix.Remediation.Agent.Common.Interfaces;
 using Torritix.Remediation.Agent.Common.Utilities;
 using System.Threading;
-using Torritix.Client.Framework.Common.Exceptions;
 using Torritix.Client.Framework.Interfaces;
 using System.Net.Http;
 using Torritix.Client.Framework.Helper;
@@ -125,10 +124,10 @@ namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration
                 if (PerformResignCsrPostProcessing != null)
                 {
                     Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Calling into post-processing...");
-                    // keyPair can still be null here if authentication failed before a key pair
-                    // was made; registerDeviceResponse can also be stale or null when
-                    // ifResignCsrSucceeded is false.
-                    PerformResignCsrPostProcessing(registerDeviceResponse, keyPair.PrivateKeyBytes, ifResignCsrSucceeded);  // save the certificate files
+                    // keyPair is still null if authentication failed before a key pair was made,
+                    // and then no private key is handed on; registerDeviceResponse can also be
+                    // stale or null when ifResignCsrSucceeded is false.
+                    PerformResignCsrPostProcessing(registerDeviceResponse, keyPair?.PrivateKeyBytes, ifResignCsrSucceeded);  // save the certificate files
                     Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Post-processing succeeded...");
                     // Success here only means the delegate ran; without a delegate the method
                     // returns false even after a successful re-sign.
