@@ -1,4 +1,3 @@
-using System.Linq;
 using SQLite;
 using Torritix.Remediation.Agent.Plugin.DeviceRegistration.RestDataModel;
 using Torritix.SupportAssist.Client.DomainModel;
@@ -22,7 +21,7 @@ namespace Tests
                 db.InsertOrReplace(new DeviceRegistrationDetailsDBO { PluginIdentifier = "plugin", RegistrationDetails = "details" });
                 db.InsertOrReplace(new ProxyDBO { PluginIdentifier = "plugin", ProxyDetails = new Proxy() });
 
-                Assert.Equal("second", db.Table<DeviceRegistrationTenantDBO>().Single().TenantInfoContent);
+                Assert.Equal("second", db.Get<DeviceRegistrationTenantDBO>("plugin").TenantInfoContent);
                 Assert.Equal("details", db.Get<DeviceRegistrationDetailsDBO>("plugin").RegistrationDetails);
                 Assert.NotNull(db.Get<ProxyDBO>("plugin").ProxyDetails);
                 Assert.DoesNotContain(db.GetTableInfo(nameof(ProxyDBO)), column => column.Name == nameof(ProxyDBO.ProxyDetails));
