@@ -25,7 +25,7 @@ namespace Stubs
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Tenant> _tenantsByInstallationKey;
         /// <summary>
-        /// Registered device id to the UId of its tenant.
+        /// Registered device id to the UId of its tenant; requests are answered one at a time.
         /// </summary>
         private readonly Dictionary<string, string> _devices = new Dictionary<string, string>();
         private readonly X509Certificate2 _ca;
@@ -98,16 +98,13 @@ namespace Stubs
                 {
                     return (HttpStatusCode.BadRequest, null);
                 }
-                lock (_devices)
+                if (path == Resources.ResignCsrPath && (!_devices.TryGetValue(request.DeviceId, out string owner) || owner != tenant.UId))
                 {
-                    if (path == Resources.ResignCsrPath && (!_devices.TryGetValue(request.DeviceId, out string owner) || owner != tenant.UId))
-                    {
-                        return (HttpStatusCode.NotFound, null);
-                    }
-                    string identityCert = Sign(request.Csr);
-                    _devices[request.DeviceId] = tenant.UId;
-                    return (HttpStatusCode.OK, new RegisterDeviceResponse { IdentityCert = identityCert });
+                    return (HttpStatusCode.NotFound, null);
                 }
+                string identityCert = Sign(request.Csr);
+                _devices[request.DeviceId] = tenant.UId;
+                return (HttpStatusCode.OK, new RegisterDeviceResponse { IdentityCert = identityCert });
             }
             catch (Exception)
             {
