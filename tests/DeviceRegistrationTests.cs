@@ -42,12 +42,8 @@ namespace Tests
         {
             using (var host = new TestHost())
             {
-                string identityCert = null;
-                Assert.True(host.Registration((id, tenant, csrAndPrivateKey, response) =>
-                {
-                    identityCert = response.IdentityCert;
-                    return host.Processor.StoreIdentityCert(response.IdentityCert, csrAndPrivateKey.PrivateKeyBytes);
-                }).PerformProcessing());
+                (bool registered, _, _, string identityCert) = host.RegisterAndStore();
+                Assert.True(registered);
 
                 using (X509Certificate2 stored = host.Store.GetCertificate(TestHost.CertName))
                 {

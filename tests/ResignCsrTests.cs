@@ -13,13 +13,8 @@ namespace Tests
         {
             using (var host = new TestHost())
             {
-                string deviceId = null, tenantJson = null;
-                Assert.True(host.Registration((id, tenant, csrAndPrivateKey, response) =>
-                {
-                    deviceId = id;
-                    tenantJson = tenant;
-                    return host.Processor.StoreIdentityCert(response.IdentityCert, csrAndPrivateKey.PrivateKeyBytes);
-                }).PerformProcessing());
+                (bool registered, string deviceId, string tenantJson, _) = host.RegisterAndStore();
+                Assert.True(registered);
 
                 bool? succeeded = null, keyMatches = null;
                 bool result = host.Resign(tenantJson, deviceId, (response, privateKey, ifSucceeded) =>

@@ -49,6 +49,23 @@ namespace Tests
                 KeyPath, FlagName, CertName, installationKey, "1.0.0");
         }
 
+        /// <summary>
+        /// Runs job 1 with the example's post-processing, which stores the identity certificate with
+        /// the key pair's private key; gives the result and what post-processing was handed.
+        /// </summary>
+        public (bool Result, string DeviceId, string TenantJson, string IdentityCert) RegisterAndStore()
+        {
+            string deviceId = null, tenantJson = null, identityCert = null;
+            bool result = Registration((id, tenant, csrAndPrivateKey, response) =>
+            {
+                deviceId = id;
+                tenantJson = tenant;
+                identityCert = response.IdentityCert;
+                return Processor.StoreIdentityCert(response.IdentityCert, csrAndPrivateKey.PrivateKeyBytes);
+            }).PerformProcessing();
+            return (result, deviceId, tenantJson, identityCert);
+        }
+
         public ResignCsrWorkUnit Resign(string tenantJson, string deviceId, ResignCsrWorkUnit.PostProcessResignCsrDelegate postProcessing)
         {
             Agent.Plugins.Add(new DeviceInformation(tenantJson, deviceId, Store, CertName));
