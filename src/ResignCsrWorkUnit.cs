@@ -49,8 +49,8 @@ namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration
         /// </summary>
         private CsrAndPrivateKey keyPair;
         /// <summary>
-        /// Only ever set to true and never reset, so after one non-OK response every later failure
-        /// on this instance is treated as retryable.
+        /// Set when this run's response is non-OK, so the failure is retried; reset at the start
+        /// of each run.
         /// </summary>
         private bool ifResponseShouldRetry = false;
 
@@ -101,6 +101,7 @@ namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration
             Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Begin");
 
             bool ifResignSucceeded = false;
+            ifResponseShouldRetry = false;
 
             try
             {
