@@ -1,6 +1,6 @@
 // Does the agent's part and no more: starts the registration service stand-in on 127.0.0.1, builds
-// the stand-ins, registers the device (job 1), storing the identity certificate (job 3), then
-// re-signs its CSR (job 2) and stores the new certificate.
+// the stand-ins, registers the device, storing the identity certificate, then re-signs its CSR and
+// stores the new certificate.
 // Usage: dotnet run --project example -- <installation key> [service tag] [state folder]
 using System;
 using System.IO;

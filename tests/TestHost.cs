@@ -50,8 +50,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs job 1 with the example's post-processing, which stores the identity certificate with
-        /// the key pair's private key; gives the result and what post-processing was handed.
+        /// Registers the device with the example's post-processing, which stores the identity
+        /// certificate with the key pair's private key; gives the result and what post-processing
+        /// was handed.
         /// </summary>
         public (bool Result, string DeviceId, string TenantJson, string IdentityCert) RegisterAndStore()
         {
