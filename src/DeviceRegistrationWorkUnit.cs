@@ -320,8 +320,7 @@ namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration
                 }
                 _tenantInfoContent = response.Content;
                 // The result can be null or have empty fields; the caller checks ApiKey and UId.
-                Tenant tenantInformation = Newtonsoft.Json.JsonConvert.DeserializeObject<Tenant>(_tenantInfoContent);
-                return tenantInformation;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<Tenant>(_tenantInfoContent);
             }
             catch (OperationCanceledException ex) when (ex.CancellationToken == CancelProcessingToken)
             {

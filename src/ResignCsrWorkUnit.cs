@@ -340,20 +340,20 @@ namespace Torritix.Remediation.Agent.Plugin.DeviceRegistration
             }
 
             DateTime expDateTime = computerCertificate.NotAfter;
-            DateTime currDateTime = System.DateTime.Now;
+            DateTime currDateTime = DateTime.Now;
 
             // The same calendar day counts as expired; for example, NotAfter on the 5th at 23:00
             // is treated as expired at any time on the 5th.
             if (currDateTime.Day == expDateTime.Day && currDateTime.Month == expDateTime.Month && currDateTime.Year == expDateTime.Year)
             {
                 Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate expires today.");
-                Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate is no longer valid on {computerCertificate.NotAfter}, current time is {System.DateTime.Now}");
+                Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate is no longer valid on {computerCertificate.NotAfter}, current time is {DateTime.Now}");
                 return true;
             }
             else if (DateTime.Compare(currDateTime.Date, expDateTime.Date) > 0)
             {
                 Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate is expired.");
-                Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate is no longer valid on {computerCertificate.NotAfter}, current time is {System.DateTime.Now}");
+                Log.Info($"[{InstanceName}] {nameof(PerformProcessing)} Certificate is no longer valid on {computerCertificate.NotAfter}, current time is {DateTime.Now}");
                 return true;
             }
             return false;
